@@ -306,7 +306,7 @@ namespace SylaVo
         {
             // A bare message-only-style window is created so that WM_HOTKEY has a target handle.
             // The handle must exist before any registration.
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "" });
         }
 
         /// <summary>
@@ -355,7 +355,9 @@ namespace SylaVo
         public void Dispose()
         {
             UnregisterAll();
-            DestroyHandle();
+            // Mono's X11 driver casts every window it destroys to a Control's window and throws
+            // for this one; the window then goes with the process, as nothing else uses it.
+            try { DestroyHandle(); } catch (InvalidCastException) { }
         }
     }
 
@@ -501,7 +503,7 @@ namespace SylaVo
             // is saved as WebP.
             string extension = settings.Format == "PNG" ? ".png" : settings.Format == "JPG" ? ".jpg" : ".webp";
             string path = explicitPath ?? UniquePath(settings.SaveFolder, extension);
-            if (settings.Format == "WebP") WebPEncoder.Save(bitmap, path, settings.WebPQuality);
+            if (extension == ".webp") WebPEncoder.Save(bitmap, path, settings.WebPQuality);
             else if (settings.Format == "PNG") bitmap.Save(path, ImageFormat.Png);
             else SaveJpeg(bitmap, path, settings.JpegQuality);
             return path;
