@@ -116,6 +116,7 @@ namespace SylaVo
         private readonly NotifyIcon tray;
         private readonly HotKeyWindow hotKeys;
         private AppSettings settings;
+        private Bitmap clipboardImage;
         private bool exiting;
 
         internal TrayApplicationContext()
@@ -196,9 +197,15 @@ namespace SylaVo
         {
             if (settings.CopyToClipboard) {
                 // The clipboard gets its own clone, because the original bitmap is disposed by the
-                // caller. Clipboard failures, such as another app holding it, are ignored so that
-                // saving still proceeds.
-                try { Clipboard.SetImage((Bitmap)image.Clone()); } catch { }
+                // caller. It is kept while the clipboard holds it, as Mono hands that very bitmap to
+                // a paste, and the one it replaces is released. Clipboard failures, such as another
+                // app holding it, are ignored so that saving still proceeds.
+                Bitmap copy = (Bitmap)image.Clone();
+                try {
+                    Clipboard.SetImage(copy);
+                    if (clipboardImage != null) clipboardImage.Dispose();
+                    clipboardImage = copy;
+                } catch { copy.Dispose(); }
             }
             if (!settings.AutoSave) {
                 using (PreviewForm preview = new PreviewForm(image, settings)) {
