@@ -668,9 +668,8 @@ namespace SylaVo
             // with it.
             if (key == Keys.ControlKey || key == Keys.ShiftKey || key == Keys.Menu || key == Keys.LWin || key == Keys.RWin)
                 return;
-            // 0x5B and 0x5C are the left and right Windows keys. KeyEventArgs has no Win flag, so
-            // their state is read directly.
-            bool win = (NativeMethods.GetKeyState(0x5B) & 0x8000) != 0 || (NativeMethods.GetKeyState(0x5C) & 0x8000) != 0;
+            // KeyEventArgs has no Win flag, so the state of the Windows keys is read directly.
+            bool win = (NativeMethods.GetKeyState((int)Keys.LWin) & 0x8000) != 0 || (NativeMethods.GetKeyState((int)Keys.RWin) & 0x8000) != 0;
             // Keys with no modifier are rejected, so a plain key cannot become a global hotkey.
             if (!e.Control && !e.Shift && !e.Alt && !win) return;
             Value = new HotKeySetting(key, e.Control, e.Shift, e.Alt, win);
