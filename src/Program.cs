@@ -136,7 +136,7 @@ namespace SylaVo
 
             tray = new NotifyIcon();
             tray.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application;
-            tray.Text = "VelnoZo-캡쳐";
+            tray.Text = Program.ProductName;
             tray.Visible = true;
             tray.ContextMenuStrip = menu;
             tray.DoubleClick += delegate { ShowSettings(); };
