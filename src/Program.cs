@@ -518,8 +518,7 @@ namespace SylaVo
 
         internal static string UniquePath(string folder, string extension)
         {
-            DateTime now = DateTime.Now;
-            string baseName = "VelnoZo_" + now.ToString("yyyy-MM-dd_HHmmss");
+            string baseName = "VelnoZo_" + DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
             string path = Path.Combine(folder, baseName + extension);
             int serial = 1;
             while (File.Exists(path)) path = Path.Combine(folder, baseName + "_" + (serial++) + extension);
