@@ -320,12 +320,12 @@ namespace SylaVo
         /// All-or-nothing: either all three hotkeys are registered, or none of them are. A failure
         /// on the second or third key unregisters the ones already taken.
         /// </summary>
-        internal bool RegisterAll(AppSettings s, out string error)
+        internal bool RegisterAll(AppSettings settings, out string error)
         {
             UnregisterAll();
-            if (!Register(RegionId, s.Region)) { error = "영역 캡처 단축키를 등록할 수 없습니다: " + s.Region; return false; }
-            if (!Register(ScreenId, s.Screen)) { UnregisterAll(); error = "전체 화면 단축키를 등록할 수 없습니다: " + s.Screen; return false; }
-            if (!Register(WindowId, s.Window)) { UnregisterAll(); error = "창 캡처 단축키를 등록할 수 없습니다: " + s.Window; return false; }
+            if (!Register(RegionId, settings.Region)) { error = "영역 캡처 단축키를 등록할 수 없습니다: " + settings.Region; return false; }
+            if (!Register(ScreenId, settings.Screen)) { UnregisterAll(); error = "전체 화면 단축키를 등록할 수 없습니다: " + settings.Screen; return false; }
+            if (!Register(WindowId, settings.Window)) { UnregisterAll(); error = "창 캡처 단축키를 등록할 수 없습니다: " + settings.Window; return false; }
             error = null;
             return true;
         }
